@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Privivio.Data.EntityFramework.Tests.Model;
 using Privivio.Data.Exceptions;
+using Privivio.Data.Models;
 using Privivio.Data.Querying;
 
 namespace Privivio.Data.EntityFramework.Tests;
@@ -34,7 +35,7 @@ public class WriteTests : DaoTestBase
         Assert.Equal(new[] { "Anna", "Bobby", "Cyd" }, (await _dao.ListAllAsync<Customer>()).Select(c => c.Name).Order());
         var orders = (await _dao.ListAllAsync<Order>()).OrderBy(o => o.Id).ToList();
         Assert.Equal(new[] { 10, 40, 7 }, orders.Select(o => o.Amount));
-        Assert.All((await _dao.ListAllAsync<Customer>()).Concat<Privivio.Data.Models.IEntity>(orders.Take(2)),
+        Assert.All((await _dao.ListAllAsync<Customer>()).Concat<IEntity>(orders.Take(2)),
             e => Assert.InRange(e.Update, before, after));
         Assert.Equal(default, orders[2].Update);
     }
