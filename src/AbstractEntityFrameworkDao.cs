@@ -40,9 +40,17 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
     public TReturn SelectMethod<T, TSelect, TReturn>(ISpecification<T> spec, Expression<Func<T, TSelect>> mapper,
         Expression<Func<IQueryable<TSelect>, TReturn>> method) where T : class, IEntity, new()
     {
-        // This method takes no lock and does not call BeforeRequest, and the expression is
-        // compiled on every call. It must not run while another call is using the context.
-        return method.Compile().Invoke(ApplySpecification(spec).Select(mapper));
+        // This method waits for the lock without async and does not call BeforeRequest, and the
+        // expression is compiled on every call.
+        _semaphore.Wait();
+        try
+        {
+            return method.Compile().Invoke(ApplySpecification(spec).Select(mapper));
+        }
+        finally
+        {
+            _semaphore.Release();
+        }
     }
 
     public virtual async Task<T> AddAsync<T>(T entity, CancellationToken cancellationToken = default)
@@ -59,15 +67,15 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
             EntityMapper<T>.Map(entity, newOne);
             await Context.Set<T>().AddAsync(newOne, cancellationToken);
             await Context.SaveChangesAsync(cancellationToken);
-            // Every write clears the tracker so each call starts with nothing tracked, and later
-            // loads read the database instead of stale instances.
-            Context.ChangeTracker.Clear();
             UpdatedDataInfos.Push((typeof(T), EUpdateType.CREATE, entity.Id));
             updateDone = true;
             return entity;
         }
         finally
         {
+            // Every write clears the tracker, also when it fails, so each call starts with nothing
+            // tracked, and later loads read the database instead of stale instances.
+            Context.ChangeTracker.Clear();
             _semaphore.Release();
             // Runs after the release so overrides may call this DAO again. It runs only when the
             // write succeeded.
@@ -91,7 +99,6 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
             }
 
             await Context.SaveChangesAsync(cancellationToken);
-            Context.ChangeTracker.Clear();
             // entities is enumerated twice, so a lazy sequence is evaluated again. Pass a
             // materialized collection.
             foreach (var entity in entities)
@@ -102,6 +109,7 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
         }
         finally
         {
+            Context.ChangeTracker.Clear();
             _semaphore.Release();
             if (updateDone) await AfterUpdate(cancellationToken);
         }
@@ -572,12 +580,12 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
             // changed.
             Context.Entry(toUpdate).State = EntityState.Modified;
             await Context.SaveChangesAsync(cancellationToken);
-            Context.ChangeTracker.Clear();
             UpdatedDataInfos.Push((typeof(T), EUpdateType.UPDATE, entity.Id));
             updateDone = true;
         }
         finally
         {
+            Context.ChangeTracker.Clear();
             _semaphore.Release();
             if (updateDone) await AfterUpdate(cancellationToken);
         }
@@ -603,7 +611,6 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
             }
 
             await Context.SaveChangesAsync(cancellationToken);
-            Context.ChangeTracker.Clear();
             foreach (var entity in entities)
             {
                 UpdatedDataInfos.Push((typeof(T), EUpdateType.UPDATE, entity.Id));
@@ -613,6 +620,7 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
         }
         finally
         {
+            Context.ChangeTracker.Clear();
             _semaphore.Release();
             if (updateDone) await AfterUpdate(cancellationToken);
         }
@@ -646,7 +654,6 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
             // HashSet drops duplicates.
             Context.ChangeTracker.DetectedEntityChanges += updateListener;
             await Context.SaveChangesAsync(cancellationToken);
-            Context.ChangeTracker.Clear();
             foreach (var element in updatedElements)
             {
                 UpdatedDataInfos.Push((element.Item1, EUpdateType.UPDATE, element.Item2));
@@ -659,6 +666,7 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
             // Detached in finally so a failed save does not leave the handler attached to the
             // shared context for later calls.
             Context.ChangeTracker.DetectedEntityChanges -= updateListener;
+            Context.ChangeTracker.Clear();
             _semaphore.Release();
             if (updateDone) await AfterUpdate(cancellationToken);
         }

@@ -43,13 +43,21 @@ public class ReadTests : DaoTestBase
         Assert.Equal(new[] { "Ann", "Bob", "Cid" }, (await _dao.SelectAllAsync<Customer, string>(c => c.Name)).Order());
         Assert.Equal(7, await _dao.SelectFirstOrDefaultAsync(new Specification<Order> { Criteria = o => o.Id == "o3" }, o => o.Amount));
         var streamed = new List<int>();
+        Task<int>? sum = null;
         await foreach (var amount in _dao.SelectAsAsyncEnumerable(annOrders, o => o.Amount))
         {
+            if (sum is null)
+            {
+                // The enumeration holds the lock, so SelectMethod waits until it ends.
+                sum = Task.Run(() => _dao.SelectMethod<Order, int, int>(annOrders, o => o.Amount, amounts => amounts.Sum()));
+                Assert.NotSame(sum, await Task.WhenAny(sum, Task.Delay(500)));
+            }
+
             streamed.Add(amount);
         }
 
         Assert.Equal(new[] { 5, 20 }, streamed.Order());
-        Assert.Equal(25, _dao.SelectMethod<Order, int, int>(annOrders, o => o.Amount, amounts => amounts.Sum()));
+        Assert.Equal(25, await sum!);
         // The enumeration has released the lock, so the DAO still answers.
         Assert.Equal(3, await _dao.CountAsync(new Specification<Order>()));
     }

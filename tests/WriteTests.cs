@@ -41,7 +41,7 @@ public class WriteTests : DaoTestBase
     }
 
     [Fact]
-    public async Task UpdateOfAnUnknownIdThrowsAndWritesNoneOfItsBatch()
+    public async Task FailedWritesThrowAndLeaveNothingForALaterSave()
     {
         await SeedAsync();
 
@@ -51,6 +51,9 @@ public class WriteTests : DaoTestBase
 
         Assert.Equal("Ann", (await _dao.GetByIdAsync<Customer>("c1")).Name);
         Assert.Empty(_dao.Reported);
+        await Assert.ThrowsAsync<DbUpdateException>(() => _dao.AddAsync(new Customer { Id = "c1", Name = "Dup" }));
+        await _dao.UpdateAsync(new Customer { Id = "c2", Name = "Bobby" });
+        Assert.Equal(new[] { "Ann", "Bobby", "Cid" }, (await _dao.ListAllAsync<Customer>()).Select(c => c.Name).Order());
     }
 
     [Fact]
