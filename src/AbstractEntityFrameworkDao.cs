@@ -697,7 +697,7 @@ public class AbstractEntityFrameworkDao<TDbContext> : IDao<TDbContext>
         if (joinQuery is null) return joinSource as IQueryable<TFinal>;
         var q1 = joinSource.Where(joinQuery.Criteria1);
         var q2 = Context.Set<T2>().AsNoTrackingWithIdentityResolution().Where(joinQuery.Criteria2);
-        var joinResult = q1.Join<T1, T2, TKey, TSelect>(q2, joinQuery.KeySelector1, joinQuery.KeySelector2,
+        var joinResult = q1.Join(q2, joinQuery.KeySelector1, joinQuery.KeySelector2,
             joinQuery.Mapper).Where(joinQuery.CriteriaResult);
         return EvaluateJoinAsQuery<TSelect, TFinal>(joinResult, joinQuery.Child);
     }
