@@ -20,10 +20,10 @@ public class EntityFrameworkIncludeEvaluator<T> : IIncludeEvaluator<T> where T :
     {
         // Reflection is needed because the navigation type is only known at runtime, while EF
         // Core's Include and ThenInclude need it as a generic argument.
-        var specCall = GetType().GetMethod("IncludeGeneric", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+        var genericMethod = GetType().GetMethod("IncludeGeneric", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             ?.MakeGenericMethod(include);
 
-        return specCall?.Invoke(this, parameters: new object[] { query, includeInformation }) as IQueryable<T>;
+        return genericMethod?.Invoke(this, parameters: new object[] { query, includeInformation }) as IQueryable<T>;
     }
 
     private IQueryable<T>? IncludeGeneric<TInclude>(IQueryable<T> query, IIncludeInformation includeInformation)
@@ -44,10 +44,10 @@ public class EntityFrameworkIncludeEvaluator<T> : IIncludeEvaluator<T> where T :
 
     private IQueryable<T>? ThenInclude(IQueryable<T> query, IIncludeInformation includeInformation, System.Type origin, System.Type include)
     {
-        var specCall = GetType().GetMethod("ThenIncludeGeneric", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+        var genericMethod = GetType().GetMethod("ThenIncludeGeneric", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             ?.MakeGenericMethod(origin, include);
 
-        return specCall?.Invoke(this, parameters: new object[] { query, includeInformation }) as IQueryable<T>;
+        return genericMethod?.Invoke(this, parameters: new object[] { query, includeInformation }) as IQueryable<T>;
     }
 
     private IQueryable<T>? ThenIncludeGeneric<TOrigin, TInclude>(IQueryable<T> query, IIncludeInformation includeInformation)
